@@ -37,8 +37,8 @@ namespace Bralavia.SourceVersionControl
                     // The shared invoker gets this context before the back end is built around it;
                     // both branches do this.
                     _commandInvoker.SetContext(versionControlContextDto);
-                    versionControlContextDto.RepoPath = versionControlContextDto.SourcePath + @"\.git\";
-                    result = new VersionControlGit(_commandInvoker, _fileServices, _bytesFormatService, _gitHandlers, _taskServices);
+                    versionControlContextDto.RepoPath = Path.Combine(versionControlContextDto.SourcePath, ".git");
+                    result = new Services.Git.VersionControlGit(_commandInvoker, _fileServices, _bytesFormatService, _gitHandlers, _taskServices);
                     break;
                 case VersionControlType.TFS:
                     _commandInvoker.SetContext(versionControlContextDto);

@@ -64,11 +64,14 @@ namespace Bralavia.SourceVersionControl.Services.Git
                                 result = Repository.Clone(_receiver.SourceUrl, _receiver.SourcePath, new CloneOptions
                                 {
                                     BranchName = isTag ? null : _receiver.Target,
-                                        RepositoryOperationStarting = _gitHandlers.RepositoryOperationStartingEvent,
-                                        RepositoryOperationCompleted = _gitHandlers.RepositoryOperationCompletedEvent,
-                                        OnTransferProgress = _gitHandlers.TransferProgress,
+                                        FetchOptions =
+                                        {
+                                            RepositoryOperationStarting = _gitHandlers.RepositoryOperationStartingEvent,
+                                            RepositoryOperationCompleted = _gitHandlers.RepositoryOperationCompletedEvent,
+                                            OnTransferProgress = _gitHandlers.TransferProgress,
+                                            CredentialsProvider = _gitHandlers.GetCredentialsHandler(_receiver.Credentials),
+                                        },
                                         OnCheckoutProgress = _gitHandlers.CheckoutProgress,
-                                        CredentialsProvider = _gitHandlers.GetCredentialsHandler(_receiver.Credentials),
                                 });
                             }
 

@@ -23,6 +23,7 @@ namespace Bralavia.SourceVersionControl.Services.Git
     public GitHandlers(Action<string> logAction, IBytesFormatService bytesFormatService)
     {
       _logAction = logAction;
+      LogAction = logAction;
       _bytesFormatService = bytesFormatService;
     }
 
