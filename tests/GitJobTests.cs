@@ -99,6 +99,7 @@ namespace Bralavia.SourceVersionControl.Tests
 
             Assert.True(Create(Context("v1", withGitCLI)).GetCode());
             Assert.Equal("first", File.ReadAllText(Path.Combine(_work, "a.txt")));
+            Assert.DoesNotContain(_log, line => line.StartsWith("ERROR"));
         }
 
         [Theory]
