@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -14,8 +13,6 @@ namespace Bralavia.SourceVersionControl.Tests
     public class GitJobTests : Library
     {
         private readonly string _remote;
-        private readonly string _work;
-        private readonly List<string> _log = new List<string>();
 
         /// <summary>
         /// A bare remote whose main has two commits, the tag v1 on the first.
@@ -23,7 +20,6 @@ namespace Bralavia.SourceVersionControl.Tests
         public GitJobTests()
         {
             _remote = Path.Combine(Root, "remote.git");
-            _work = Path.Combine(Root, "work");
             string seed = Path.Combine(Root, "seed");
             Git(Root, $"init --bare --initial-branch=main \"{_remote}\"");
             Git(Root, $"init --initial-branch=main \"{seed}\"");
@@ -47,10 +43,10 @@ namespace Bralavia.SourceVersionControl.Tests
             return new VersionControlContextDto
             {
                 Type = VersionControlType.GIT,
-                LogAction = _log.Add,
+                LogAction = Log.Add,
                 Credentials = new NetworkCredential("user", "secret"),
                 SourceUrl = _remote,
-                SourcePath = _work,
+                SourcePath = Work,
                 Target = target,
                 SignatureUser = "Uploader",
                 SignatureEmail = "uploader@test",
@@ -77,7 +73,7 @@ namespace Bralavia.SourceVersionControl.Tests
         public void CheckCredentials_MissingTargetFailsAfterRetries()
         {
             Assert.False(Create(Context("missing")).CheckCredentials());
-            Assert.Contains(_log, line => line.Contains("Not access allowed to remote reference 'missing'"));
+            Assert.Contains(Log, line => line.Contains("Not access allowed to remote reference 'missing'"));
         }
 
         [Fact]
@@ -95,11 +91,11 @@ namespace Bralavia.SourceVersionControl.Tests
         public void GetCode_ChecksOutBranchThenReplacesItWithTag(bool withGitCLI)
         {
             Assert.True(Create(Context("main", withGitCLI)).GetCode());
-            Assert.Equal("second", File.ReadAllText(Path.Combine(_work, "a.txt")));
+            Assert.Equal("second", File.ReadAllText(Path.Combine(Work, "a.txt")));
 
             Assert.True(Create(Context("v1", withGitCLI)).GetCode());
-            Assert.Equal("first", File.ReadAllText(Path.Combine(_work, "a.txt")));
-            Assert.DoesNotContain(_log, line => line.StartsWith("ERROR"));
+            Assert.Equal("first", File.ReadAllText(Path.Combine(Work, "a.txt")));
+            Assert.DoesNotContain(Log, line => line.StartsWith("ERROR"));
         }
 
         [Theory]
@@ -110,9 +106,9 @@ namespace Bralavia.SourceVersionControl.Tests
             var context = Context("main", withGitCLI);
             var versionControl = Create(context);
             Assert.True(versionControl.GetCode());
-            File.WriteAllText(Path.Combine(_work, "a.txt"), "changed");
-            File.WriteAllText(Path.Combine(_work, "b.txt"), "added");
-            File.Delete(Path.Combine(_work, "gone.txt"));
+            File.WriteAllText(Path.Combine(Work, "a.txt"), "changed");
+            File.WriteAllText(Path.Combine(Work, "b.txt"), "added");
+            File.Delete(Path.Combine(Work, "gone.txt"));
 
             Assert.True(versionControl.UploadCode("upload"));
 
@@ -160,11 +156,11 @@ namespace Bralavia.SourceVersionControl.Tests
         [Fact]
         public void Clear_RemovesWorkFolder()
         {
-            Directory.CreateDirectory(Path.Combine(_work, "sub"));
-            File.WriteAllText(Path.Combine(_work, "sub", "file.txt"), "x");
+            Directory.CreateDirectory(Path.Combine(Work, "sub"));
+            File.WriteAllText(Path.Combine(Work, "sub", "file.txt"), "x");
 
             Assert.True(Create(Context("main")).Clear());
-            Assert.False(Directory.Exists(_work));
+            Assert.False(Directory.Exists(Work));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Bralavia.SourceVersionControl;
 using Bralavia.SourceVersionControl.Dtos;
@@ -15,6 +16,12 @@ namespace Bralavia.SourceVersionControl.Tests
     public abstract class Library : IDisposable
     {
         protected readonly string Root = Directory.CreateTempSubdirectory("svc-test-").FullName;
+        protected readonly List<string> Log = new List<string>();
+
+        /// <summary>
+        /// The context's SourcePath.
+        /// </summary>
+        protected string Work => Path.Combine(Root, "work");
 
         protected static IVersionControl Create(VersionControlContextDto context)
         {

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using Bralavia.SourceVersionControl.Dtos;
@@ -13,13 +12,10 @@ namespace Bralavia.SourceVersionControl.Tests
     public class TfsJobTests : Library
     {
         private readonly string _server;
-        private readonly string _work;
-        private readonly List<string> _log = new List<string>();
 
         public TfsJobTests()
         {
             _server = Path.Combine(Root, "server");
-            _work = Path.Combine(Root, "work");
             Directory.CreateDirectory(Path.Combine(_server, "Project"));
             File.WriteAllText(Path.Combine(_server, "Project", "a.txt"), "server");
         }
@@ -29,10 +25,10 @@ namespace Bralavia.SourceVersionControl.Tests
             return new VersionControlContextDto
             {
                 Type = VersionControlType.TFS,
-                LogAction = _log.Add,
+                LogAction = Log.Add,
                 Credentials = new NetworkCredential(user, "secret", "DOMAIN"),
                 SourceUrl = new Uri(_server).AbsoluteUri,
-                SourcePath = _work,
+                SourcePath = Work,
                 ServerPath = "$/Project",
                 Workspace = workspace,
                 IncludeAddItems = true
@@ -45,19 +41,19 @@ namespace Bralavia.SourceVersionControl.Tests
             Assert.True(Create(Context("ws")).CheckCredentials());
 
             Assert.False(Create(Context("ws", "")).CheckCredentials());
-            Assert.Contains(_log, line => line.Contains("Unauthorized user"));
+            Assert.Contains(Log, line => line.Contains("Unauthorized user"));
         }
 
         [Fact]
         public void GetCode_DeletesOlderWorkspaceOnSamePathThenGetsLatest()
         {
             Assert.True(Create(Context("old")).GetCode());
-            File.WriteAllText(Path.Combine(_work, "stale.txt"), "stale");
+            File.WriteAllText(Path.Combine(Work, "stale.txt"), "stale");
 
             Assert.True(Create(Context("new")).GetCode());
 
-            Assert.False(File.Exists(Path.Combine(_work, "stale.txt")));
-            Assert.Equal("server", File.ReadAllText(Path.Combine(_work, "a.txt")));
+            Assert.False(File.Exists(Path.Combine(Work, "stale.txt")));
+            Assert.Equal("server", File.ReadAllText(Path.Combine(Work, "a.txt")));
             Assert.False(Create(Context("old")).Clear());
         }
 
@@ -66,9 +62,9 @@ namespace Bralavia.SourceVersionControl.Tests
         {
             var versionControl = Create(Context("ws"));
             Assert.True(versionControl.GetCode());
-            File.WriteAllText(Path.Combine(_work, "a.txt"), "edited");
-            Directory.CreateDirectory(Path.Combine(_work, "sub"));
-            File.WriteAllText(Path.Combine(_work, "sub", "b.txt"), "added");
+            File.WriteAllText(Path.Combine(Work, "a.txt"), "edited");
+            Directory.CreateDirectory(Path.Combine(Work, "sub"));
+            File.WriteAllText(Path.Combine(Work, "sub", "b.txt"), "added");
 
             Assert.True(versionControl.UploadCode("upload"));
 
@@ -96,7 +92,7 @@ namespace Bralavia.SourceVersionControl.Tests
 
             Assert.True(Create(Context("ws")).Clear());
 
-            Assert.False(Directory.Exists(_work));
+            Assert.False(Directory.Exists(Work));
             Assert.True(Create(Context("ws")).GetCode());
         }
     }
