@@ -89,17 +89,18 @@ namespace Bralavia.SourceVersionControl
             }
 
             //Checkout tag or branch ?
+            var isOk = true;
             if (!IsTag()) //Si es branch, hacemos el checkout
             {
                 _gitCommandInvoker.SetCommand(new GitCommandCheckout(_fileServices, _bytesFormatService, _gitHandlers));
                 // Checkout runs only for branches; a tag target is left as the clone step produced
                 // it.
-                _gitCommandInvoker.ExecuteCommand(_isTag, branch);
+                isOk = _gitCommandInvoker.ExecuteCommand(_isTag, branch);
             }
 
             _receiver.LogAction("GIT Update repository end. Target:'" + _receiver.Target + "'.");
 
-            return true;
+            return isOk;
         }
 
         public bool UploadCode(string message)

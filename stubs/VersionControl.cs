@@ -68,6 +68,11 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
     {
         public int NumFiles { get; internal set; }
         public long NumBytes { get; internal set; }
+        public int NumFailures { get; internal set; }
+        /// <summary>
+        /// Always 0: the stand-in's get overwrites local files.
+        /// </summary>
+        public int NumConflicts { get; internal set; }
     }
 
     public class WorkingFolder
@@ -196,7 +201,8 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
         }
 
         /// <summary>
-        /// Copies the server's items under the request's path into the mapped local folders.
+        /// Copies the server's items under the request's path into the mapped local folders. A file
+        /// that can't be written counts as a failure.
         /// </summary>
         public GetStatus Get(GetRequest request, GetOptions options)
         {
@@ -206,10 +212,17 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                 string localFile = Translate(serverFile, false);
                 if (localFile != null)
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(localFile));
-                    File.Copy(serverFile, localFile, true);
-                    status.NumFiles++;
-                    status.NumBytes += new FileInfo(serverFile).Length;
+                    try
+                    {
+                        Directory.CreateDirectory(Path.GetDirectoryName(localFile));
+                        File.Copy(serverFile, localFile, true);
+                        status.NumFiles++;
+                        status.NumBytes += new FileInfo(serverFile).Length;
+                    }
+                    catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+                    {
+                        status.NumFailures++;
+                    }
                 }
             }
 

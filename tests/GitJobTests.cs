@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using Bralavia.SourceVersionControl.Dtos;
 using Bralavia.SourceVersionControl.Interfaces;
+using Bralavia.SourceVersionControl.Services;
 using Bralavia.SourceVersionControl.Services.Git;
 using LibGit2Sharp;
 using Xunit;
@@ -79,6 +80,7 @@ namespace Bralavia.SourceVersionControl.Tests
         [Fact]
         public void IsTag_FromRemoteReferencesOrFromPrefixAlone()
         {
+            Git(_remote, "branch v1-fix main");
             Assert.True(Create(Context("v1")).IsTag());
             Assert.False(Create(Context("main")).IsTag());
             Assert.True(Create(Context("rel-9", prefixTag: "rel-")).IsTag());
@@ -124,6 +126,36 @@ namespace Bralavia.SourceVersionControl.Tests
             string uploaded = RemoteTipSha();
             Assert.True(versionControl.UploadCode("nothing to commit"));
             Assert.Equal(uploaded, RemoteTipSha());
+        }
+
+        [Fact]
+        public void UploadCode_FailsWhenTheRemoteRefusesTheBranch()
+        {
+            var versionControl = Create(Context("main"));
+            Assert.True(versionControl.GetCode());
+            File.WriteAllText(Path.Combine(_remote, "refs", "heads", "main.lock"), "");
+            File.WriteAllText(Path.Combine(Work, "b.txt"), "added");
+
+            Assert.False(versionControl.UploadCode("refused"));
+        }
+
+        [Fact]
+        public void Checkout_NewLocalBranchTracksOriginSoTheNextRunPulls()
+        {
+            Git(Root, $"clone \"{_remote}\" \"{Work}\"");
+            Git(Work, "checkout --detach");
+            Git(Work, "branch -D main");
+            var context = Context("main");
+            context.RepoPath = Path.Combine(Work, ".git");
+            var checkout = new GitCommandCheckout(new FileServices(), new BytesFormatService(), new GitHandlers(Log.Add, new BytesFormatService()), new TaskServices());
+
+            using (var repo = new Repository(Work))
+            {
+                Assert.True(checkout.Execute(context, false, repo.Branches["origin/main"]));
+            }
+            Assert.True(checkout.Execute(context, false, null));
+
+            Assert.Contains(Log, line => line.StartsWith("GIT Pull repository init"));
         }
 
         [Theory]

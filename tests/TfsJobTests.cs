@@ -45,8 +45,11 @@ namespace Bralavia.SourceVersionControl.Tests
         }
 
         [Fact]
-        public void GetCode_DeletesOlderWorkspaceOnSamePathThenGetsLatest()
+        public void GetCode_FalseWhenAFileCannotBeWritten_DeletesOlderWorkspaceOnSamePathThenGetsLatest()
         {
+            Directory.CreateDirectory(Path.Combine(Work, "a.txt"));
+            Assert.False(Create(Context("blocked")).GetCode());
+
             Assert.True(Create(Context("old")).GetCode());
             File.WriteAllText(Path.Combine(Work, "stale.txt"), "stale");
 

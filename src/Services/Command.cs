@@ -49,7 +49,7 @@ namespace Bralavia.SourceVersionControl.Services
                 }
             });
             // This only stops waiting; the task itself is not cancelled and may keep running after
-            // a timeout.
+            // a timeout, so a timed-out attempt is not retried.
             task.Wait(TimeSpan.FromSeconds(_receiver.TimeoutSeconds));
 
             if (!task.IsCompleted || task.IsCanceled)
@@ -71,7 +71,7 @@ namespace Bralavia.SourceVersionControl.Services
             if (isError)
             {
                 _receiver.LogAction($"Error detected! ... Attempt: [{attempt}/{maxAttempt}]");
-                if (attempt < maxAttempt)
+                if (attempt < maxAttempt && task.IsCompleted)
                 {
                     _receiver.LogAction("...Wait 15 seconds...");
                     Thread.Sleep(15000);

@@ -10,8 +10,8 @@ namespace Bralavia.SourceVersionControl.Services.Git
         public GitCommandCheckCredentials(IFileServices fileServices, IBytesFormatService bytesFormatService, IGitHandlers gitHandlers, ITaskServices taskServices) : base(fileServices, bytesFormatService, gitHandlers, taskServices) { }
 
         /// <summary>
-        /// Returns true only when some remote reference contains the target under refs/heads/ or
-        /// refs/tags/. A missing reference throws. A null listing returns false.
+        /// Returns true only when some remote reference is named refs/heads/ or refs/tags/ followed
+        /// by the target. A missing reference throws. A null listing returns false.
         /// </summary>
         protected override bool OnExecute(params object[] parameters)
         {
@@ -24,8 +24,8 @@ namespace Bralavia.SourceVersionControl.Services.Git
 
                 if (listOfRemoteReferences != null)
                 {
-                    var refCheckout = listOfRemoteReferences.Any(reference => reference.CanonicalName.Contains("refs/heads/" + _receiver.Target) ||
-                                                                                reference.CanonicalName.Contains("refs/tags/" + _receiver.Target));
+                    var refCheckout = listOfRemoteReferences.Any(reference => reference.CanonicalName == "refs/heads/" + _receiver.Target ||
+                                                                                reference.CanonicalName == "refs/tags/" + _receiver.Target);
 
                     if (!refCheckout)
                     {

@@ -58,9 +58,9 @@ namespace Bralavia.SourceVersionControl.Services.Git
                     }
                 }
 
-                // This runs on every path, so the branch always ends with "origin" recorded as its
-                // remote.
-                repo.Branches.Update(localBranch, b => b.Remote = "origin");
+                // This runs on every path, so the branch always ends tracking its namesake on
+                // "origin".
+                repo.Branches.Update(localBranch, b => b.Remote = "origin", b => b.UpstreamBranch = localBranch.CanonicalName);
             }
 
             return true;

@@ -25,10 +25,10 @@ namespace Bralavia.SourceVersionControl.Services.Git
 
                 if (listOfRemoteReferences != null)
                 {
-                    // This is a substring match, so the first reference whose name contains the
-                    // target decides. A branch listed before a tag with the same name gives false.
-                    refNameResult = listOfRemoteReferences.FirstOrDefault(reference => reference.CanonicalName.Contains("refs/heads/" + _receiver.Target) ||
-                                                                    reference.CanonicalName.Contains("refs/tags/" + _receiver.Target));
+                    // The first reference named exactly as the target decides. A branch listed
+                    // before a tag with the same name gives false.
+                    refNameResult = listOfRemoteReferences.FirstOrDefault(reference => reference.CanonicalName == "refs/heads/" + _receiver.Target ||
+                                                                    reference.CanonicalName == "refs/tags/" + _receiver.Target);
 
                 }
             }

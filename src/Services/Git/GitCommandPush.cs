@@ -77,9 +77,12 @@ namespace Bralavia.SourceVersionControl.Services.Git
                         using (Repository repo = new Repository(_receiver.RepoPath))
                         {
                             var pushOptions = new PushOptions();
+                            PushStatusError pushStatusError = null;
 
                             pushOptions.OnPushTransferProgress = _gitHandlers.PushTransferProgress;
-                            pushOptions.OnPushStatusError = _gitHandlers.PushStatusErrorEvent;
+                            // The handler only logs, and an exception must not cross LibGit2Sharp's
+                            // callback, so the refusal is kept and thrown after the push.
+                            pushOptions.OnPushStatusError = error => { _gitHandlers.PushStatusErrorEvent(error); pushStatusError = error; };
                             pushOptions.CredentialsProvider = _gitHandlers.GetCredentialsHandler(_receiver.Credentials);
 
                             if (type == "heads")
@@ -91,6 +94,11 @@ namespace Bralavia.SourceVersionControl.Services.Git
                             {
                                 Remote remote = repo.Network.Remotes["origin"];
                                 repo.Network.Push(remote, refSpec, refSpec, pushOptions);
+                            }
+
+                            if (pushStatusError != null)
+                            {
+                                throw new LibGit2SharpException("The remote refused '" + pushStatusError.Reference + "': " + pushStatusError.Message);
                             }
                         }
                     }

@@ -120,8 +120,9 @@ namespace Bralavia.SourceVersionControl.Services.Git
         _logAction($"GIT - {nameof(TransferProgress)} ({received} received / {total} total). {_message}");
       }
 
-      // Indexing follows the same rule as receiving, but it has its own flag because both counts
-      // reach the total at different times.
+      // Indexing follows the same rule as receiving, but it has its own flag and message because
+      // both counts reach the total at different times.
+      _message = string.Empty;
       if (indexed == 1 ||
         (oneOneIndexingProgressMessage && indexed == total || indexed % CONST_EACH_LOG_MESSAGE == 0))
       {

@@ -37,7 +37,7 @@ namespace Bralavia.SourceVersionControl.Services.Git
       {
         // The exception is a LibGit2SharpException, so callers can handle a timeout like any other
         // Git failure.
-        throw new LibGit2SharpException($" Process cancelled by timeout after '{timeoutSeconds}' seconds.");
+        throw new LibGit2SharpException($" Process cancelled by timeout after '{_timeoutSeconds ?? timeoutSeconds}' seconds.");
       }
     }
   }

@@ -23,8 +23,9 @@ namespace Bralavia.SourceVersionControl.Services.Tfs
 
                 Workspace workspace = FindBy(WorkspaceName);
 
-                // A workspace that is missing or has no mappings gives false. Server errors are
-                // rethrown as TeamFoundationServerException.
+                // A workspace that is missing or has no mappings, or a get with failed or
+                // conflicting files, gives false. Server errors are rethrown as
+                // TeamFoundationServerException.
                 if (workspace != null)
                 {
                     GetRequest getRequest = new GetRequest(new ItemSpec(_receiver.ServerPath, RecursionType.Full),
@@ -38,7 +39,7 @@ namespace Bralavia.SourceVersionControl.Services.Tfs
                     _receiver.LogAction($"TFS Workspace.Get - Files Downloaded: {getStatus?.NumFiles}.");
                     // A null status is logged as 0 bytes.
                     _receiver.LogAction($"TFS Workspace.Get - Bytes Downloaded: {_bytesFormatService.SizeSuffix(getStatus?.NumBytes ?? 0, 2)}." );
-                    executeOk = true;
+                    executeOk = getStatus?.NumFailures == 0 && getStatus.NumConflicts == 0;
                 }
             }
             catch (Exception e)
