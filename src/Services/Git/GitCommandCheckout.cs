@@ -25,10 +25,10 @@ namespace Bralavia.SourceVersionControl.Services.Git
                 Branch localBranch = null;
                 // Remote branches have friendly names such as "origin/x", so only a local branch
                 // named exactly as the target counts.
-                var isBranchParced = repo.Branches.Any(x => x.FriendlyName == _receiver.Target);
+                var localExists = repo.Branches.Any(x => x.FriendlyName == _receiver.Target);
 
                 //Si no localExists, crear local branch respecto remota.
-                if (!isBranchParced)
+                if (!localExists)
                 {
                     // The new branch starts at the remote tip. Its remote is recorded at the end,
                     // after checkout.

@@ -91,11 +91,11 @@ namespace Bralavia.SourceVersionControl.Services.Git
                     }
 
                 }
-                catch (NameConflictException notFoundEx)
+                catch (NameConflictException nameConflictEx)
                 {
                     // A tag name that already exists is only logged. The result stays false, so
                     // the caller does not push.
-                    _receiver.LogAction.Invoke("GIT Tag - '" + notFoundEx.Message + "'. Tag: '" + nameTag + "'.");
+                    _receiver.LogAction.Invoke("GIT Tag - '" + nameConflictEx.Message + "'. Tag: '" + nameTag + "'.");
                 }
                 catch (LibGit2SharpException e)
                 {

@@ -15,7 +15,7 @@ namespace Bralavia.SourceVersionControl.Services.Git
     private const string CONST_COMPLETED = "Completed.";
     private const int CONST_EACH_LOG_MESSAGE = 500;
     private bool oneTimeTransferProgressMessage = false;
-    private bool oneOneIndexingProgressMessage = false;
+    private bool oneTimeIndexingProgressMessage = false;
     private readonly Action<string> _logAction;
     private readonly IBytesFormatService _bytesFormatService;
 
@@ -80,7 +80,7 @@ namespace Bralavia.SourceVersionControl.Services.Git
       // Re-armed at the start of every operation so each operation can log its own completion line
       // for transfer and indexing.
       oneTimeTransferProgressMessage = true;
-      oneOneIndexingProgressMessage = true;
+      oneTimeIndexingProgressMessage = true;
 
       _logAction($"GIT Start operation. RemoteUrl:{context.RemoteUrl}), RepoPath:{context.RepositoryPath}.");
 
@@ -124,11 +124,11 @@ namespace Bralavia.SourceVersionControl.Services.Git
       // both counts reach the total at different times.
       _message = string.Empty;
       if (indexed == 1 ||
-        (oneOneIndexingProgressMessage && indexed == total || indexed % CONST_EACH_LOG_MESSAGE == 0))
+        (oneTimeIndexingProgressMessage && indexed == total || indexed % CONST_EACH_LOG_MESSAGE == 0))
       {
         if (indexed == total)
         {
-          oneOneIndexingProgressMessage = false;
+          oneTimeIndexingProgressMessage = false;
           _message = CONST_COMPLETED;
         }
 

@@ -21,11 +21,11 @@ namespace Bralavia.SourceVersionControl.Services.Tfs
                 _receiver.LogAction($"TFS CreateLabel init. Server:'{_receiver.SourceUrl}', ServerPath:'{_receiver.ServerPath}', LabelName:'{nameLabel}'.");
 
                 VersionControlServer versionControl = _teamProjectCollection.GetService<VersionControlServer>();
-                // True when no label with this name exists on ServerPath, despite the variable
-                // name. Only then is a label created.
-                bool existLabel = versionControl.QueryLabels(nameLabel, _receiver.ServerPath,null,false).Length == 0;
+                // True when no label with this name exists on ServerPath. Only then is a label
+                // created.
+                bool isNewLabel = versionControl.QueryLabels(nameLabel, _receiver.ServerPath,null,false).Length == 0;
 
-                if (existLabel)
+                if (isNewLabel)
                 {
                     VersionControlLabel label = new VersionControlLabel(versionControl, nameLabel, GetUserWithDomain(), _receiver.ServerPath, nameLabel);
                     ItemSpec itemSpec = new ItemSpec(_receiver.ServerPath, RecursionType.None);
