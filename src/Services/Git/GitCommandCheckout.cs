@@ -104,7 +104,6 @@ namespace Bralavia.SourceVersionControl.Services.Git
             {
                 if (!_isTag)
                 {
-                    var repoconfig = repo.Config;
                     var mySignature = new Signature(new Identity(_receiver.SignatureUser, _receiver.SignatureEmail), DateTimeOffset.Now);
 
                     _receiver.LogAction("GIT Pull repository init. UrlGit:'" + _receiver.SourceUrl + "', Path:'" + _receiver.SourcePath + "', Target:'" + repo.Head.CanonicalName + "'");

@@ -45,7 +45,7 @@ namespace Bralavia.SourceVersionControl.Services.Git
                             _receiver.LogAction("GIT Stage repository init. UrlGit:'" + _receiver.SourceUrl + "', Path:'" + _receiver.SourcePath + "', Target:'" + repo.Head.CanonicalName + "'");
                             foreach (var fileStageFilter in stagedWithStatus)
                             {
-                                _receiver.LogAction("GIT Stage - FilePath: '" + fileStageFilter.Item1 + "' [" + fileStageFilter.Item2.ToString().ToUpperInvariant() + "]");
+                                _receiver.LogAction("GIT Stage - FilePath: '" + fileStageFilter.Item1 + "' [" + fileStageFilter.Item2.ToUpperInvariant() + "]");
                             }
 
                             // Every collected path is staged before committing, so untracked files

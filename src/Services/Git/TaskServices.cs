@@ -30,7 +30,7 @@ namespace Bralavia.SourceVersionControl.Services.Git
       Task workCompleted = Task.Run(taskProcess);
       // Wait only stops waiting; the task is not cancelled and may keep running after the
       // exception.
-      workCompleted.Wait(TimeSpan.FromSeconds(_timeoutSeconds.HasValue ? _timeoutSeconds.GetValueOrDefault() : timeoutSeconds));
+      workCompleted.Wait(TimeSpan.FromSeconds(_timeoutSeconds ?? timeoutSeconds));
 
       //Check if the process completed in time
       if (!workCompleted.IsCompleted || workCompleted.IsCanceled)

@@ -60,7 +60,7 @@ namespace Bralavia.SourceVersionControl.Services.Git
             // false.
             if (!string.IsNullOrEmpty(_receiver.PrefixTag))
             {
-                _isTag = (_receiver.Target?.StartsWith(_receiver.PrefixTag)).GetValueOrDefault();
+                _isTag = _receiver.Target?.StartsWith(_receiver.PrefixTag) ?? false;
             }
             else
             {
